@@ -26,7 +26,7 @@ namespace OdakYKSDesktop
         private const uint ES_CONTINUOUS = 0x80000000;
         private const uint ES_DISPLAY_REQUIRED = 0x00000002;
 
-        private const string ApiBase = "https://yks.focusapp.example";
+        private readonly string ApiBase = Environment.GetEnvironmentVariable("ODAKYKS_API") ?? "https://yks.focusapp.example";
         private readonly string DataDir;
         private string StorePath { get { return Path.Combine(DataDir, "desktop_store_v2.json"); } }
         /// <summary>
@@ -170,7 +170,8 @@ namespace OdakYKSDesktop
             try { this.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             BuildUi(); BuildTray(); ApplyTheme(CurTheme); SwitchView("timer"); UpdateYksCountdown(); RefreshGoalSummary(); RefreshHistoryUi(); RefreshTopicsUi(); RefreshPlannerGrid(); RefreshExamListUi();
-            FetchAnnouncementsAsync(); FetchLeaderboardAsync();
+            // The fetches answer through BeginInvoke, which needs the window handle: they start once the form loads.
+            Load += (s, e) => { FetchAnnouncementsAsync(); FetchLeaderboardAsync(); };
 
             // Ticks run faster than once per second, so the seconds display never skips visibly
             // and target crossings are caught within 0.4 s.
