@@ -28,7 +28,7 @@ namespace OdakYKSApiStub
         private readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 10 * 1024 * 1024 };
         public readonly Dictionary<string, User> Users = new Dictionary<string, User>();
         private readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
-        private readonly string AnnouncementsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "announcements.json");
+        private readonly string AnnouncementsPath = Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "announcements.json");
 
         public ApiServer(string prefix) { Listener.Prefixes.Add(prefix); }
 
