@@ -32,7 +32,8 @@ namespace OdakYKSApiStub
 
         public ApiServer(string prefix) { Listener.Prefixes.Add(prefix); }
 
-        public void Start() { Listener.Start(); new Thread(() => { while (Listener.IsListening) { try { var c = Listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(c)); } catch { } } }) { IsBackground = true }.Start(); }
+        public void Start() { Listener.Start(); Accept(); }
+        private void Accept() { Listener.BeginGetContext(ar => { try { var c = Listener.EndGetContext(ar); Accept(); Handle(c); } catch { } }, null); }
         public void Stop() { Listener.Close(); }
 
         private void Handle(HttpListenerContext c)
