@@ -27,6 +27,7 @@ namespace OdakYKSApiStub
         private readonly HttpListener Listener = new HttpListener();
         private readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 10 * 1024 * 1024 };
         public readonly Dictionary<string, User> Users = new Dictionary<string, User>();
+        private static readonly Dictionary<string, object> Ok = new Dictionary<string, object> { { "ok", true } };
         private readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
         private readonly string AnnouncementsPath = Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "announcements.json");
 
@@ -71,10 +72,10 @@ namespace OdakYKSApiStub
 
             if (!Tokens.ContainsKey(token)) throw new ApiError(401, "Oturum gerekli.");
             var user = Users[Tokens[token]];
-            if (route == "POST /api/sessions") { string id = Str(req, "clientId"); if (!user.Sessions.ContainsKey(id)) user.Sessions[id] = req; return new Dictionary<string, object> { { "ok", true } }; }
-            if (route == "POST /api/exams") { string id = Str(req, "id"); if (!user.Exams.ContainsKey(id)) user.Exams[id] = req; return new Dictionary<string, object> { { "ok", true } }; }
-            if (route == "PUT /api/topics") { user.Topics = req.ContainsKey("completed") ? req["completed"] as Dictionary<string, object> ?? new Dictionary<string, object>() : new Dictionary<string, object>(); return new Dictionary<string, object> { { "ok", true } }; }
-            if (route == "PUT /api/planner") { user.Planner = req.ContainsKey("items") ? req["items"] ?? new object[0] : new object[0]; return new Dictionary<string, object> { { "ok", true } }; }
+            if (route == "POST /api/sessions") { string id = Str(req, "clientId"); if (!user.Sessions.ContainsKey(id)) user.Sessions[id] = req; return Ok; }
+            if (route == "POST /api/exams") { string id = Str(req, "id"); if (!user.Exams.ContainsKey(id)) user.Exams[id] = req; return Ok; }
+            if (route == "PUT /api/topics") { user.Topics = req.ContainsKey("completed") ? req["completed"] as Dictionary<string, object> ?? new Dictionary<string, object>() : new Dictionary<string, object>(); return Ok; }
+            if (route == "PUT /api/planner") { user.Planner = req.ContainsKey("items") ? req["items"] ?? new object[0] : new object[0]; return Ok; }
             throw new ApiError(404, "Bulunamadı: " + route);
         }
 
