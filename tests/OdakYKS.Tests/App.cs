@@ -86,8 +86,8 @@ namespace OdakYKS.Tests
         public static void Pump(int ms) { var sw = Stopwatch.StartNew(); do { Application.DoEvents(); Thread.Sleep(10); } while (sw.ElapsedMilliseconds < ms); }
         public static void Until(Func<bool> done, int ms = 15000) { var sw = Stopwatch.StartNew(); while (!done() && sw.ElapsedMilliseconds < ms) Pump(20); Assert.True(done(), "timed out"); }
 
-        /// <summary>Runs the timer in the current mode with the banked time set to the given seconds, then lets TickUi see it.</summary>
-        public void RunFor(int sec) { if (Get<string>("TimerStatus") != "running" && Get<string>("TimerStatus") != "break") Click("BtnStartPause"); Set("AccumulatedMs", sec * 1000L); Pump(500); }
+        /// <summary>Runs the timer in the current mode with the banked time set to the given seconds, then ticks as the UI timer does.</summary>
+        public void RunFor(int sec) { if (Get<string>("TimerStatus") != "running" && Get<string>("TimerStatus") != "break") Click("BtnStartPause"); Set("AccumulatedMs", sec * 1000L); Call("TickUi"); }
 
         public void Dispose()
         {

@@ -28,7 +28,7 @@ namespace OdakYKS.Tests
             a.RunFor(6); a.Click("BtnStartPause");
             Assert.Equal("DURAKLATILDI", a.Get<Label>("LblPhase").Text); Assert.Equal("Devam Et", a.Get<Button>("BtnStartPause").Text);
             App.Pump(500); Assert.Equal("00:00:06", a.Get<Label>("LblClock").Text);
-            a.Click("BtnStartPause"); a.Set("AccumulatedMs", 12000L); App.Pump(500); a.Click("BtnFinish");
+            a.Click("BtnStartPause"); a.RunFor(12); a.Click("BtnFinish");
             var s = a.Sessions.Single();
             Assert.Equal(new object[] { "AYT Fizik", "stopwatch", 12L, DateTime.Now.ToString("yyyy-MM-dd") }, new[] { s["subject"], s["mode"], s["durationSec"], s["dayKey"] });
             Assert.Equal("idle", a.Get<string>("TimerStatus"));

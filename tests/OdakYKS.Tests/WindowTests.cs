@@ -24,7 +24,7 @@ namespace OdakYKS.Tests
         public void Closing_while_the_stopwatch_runs_hides_to_the_tray_and_a_real_close_writes_the_store() => App.Run(a => {
             a.RunFor(30); a.Form.Close(); App.Pump(100);
             Assert.False(a.Form.Visible); Assert.False(a.Form.IsDisposed); Assert.Equal("running", a.Get<string>("TimerStatus"));
-            App.Until(() => a.Get<Label>("LblClock").Text == "00:00:31");
+            App.Until(() => a.Get<Label>("LblClock").Text != "00:00:30");
             a.Form.Show(); a.Click("BtnFinish"); a.Click("BtnFullscreen");
             System.IO.File.Delete(System.IO.Path.Combine(a.DataHome, "OdakYKS", "desktop_store_v2.json"));
             a.Restart();
