@@ -74,7 +74,7 @@ namespace OdakYKSApiStub
             var user = Users[Tokens[token]];
             if (route == "POST /api/sessions") { string id = Str(req, "clientId"); if (!user.Sessions.ContainsKey(id)) user.Sessions[id] = req; return Ok; }
             if (route == "POST /api/exams") { string id = Str(req, "id"); if (!user.Exams.ContainsKey(id)) user.Exams[id] = req; return Ok; }
-            if (route == "PUT /api/topics") { user.Topics = req.ContainsKey("completed") ? req["completed"] as Dictionary<string, object> ?? new Dictionary<string, object>() : new Dictionary<string, object>(); return Ok; }
+            if (route == "PUT /api/topics") { user.Topics = (req.ContainsKey("completed") ? req["completed"] : null) as Dictionary<string, object> ?? new Dictionary<string, object>(); return Ok; }
             if (route == "PUT /api/planner") { user.Planner = req.ContainsKey("items") ? req["items"] ?? new object[0] : new object[0]; return Ok; }
             throw new ApiError(404, "Bulunamadı: " + route);
         }
@@ -103,8 +103,8 @@ namespace OdakYKSApiStub
 
         public static void Main(string[] args)
         {
-            var server = new ApiServer(args.Length > 0 ? args[0] : "http://127.0.0.1:5080/"); server.Start();
-            Console.WriteLine("OdakYKS API stand-in listening on " + (args.Length > 0 ? args[0] : "http://127.0.0.1:5080/"));
+            string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:5080/";
+            new ApiServer(prefix).Start(); Console.WriteLine("OdakYKS API stand-in listening on " + prefix);
             Thread.Sleep(Timeout.Infinite);
         }
     }
