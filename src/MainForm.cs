@@ -180,10 +180,11 @@ namespace OdakYKSDesktop
             UiTimer.Start();
 
             FormClosing += (s, e) => {
-                // While the timer runs or is on break, closing only hides the window to the tray
-                // and the timer keeps ticking. Only a real close clears the keep-display-on
-                // request, removes the tray icon and saves the store.
-                if (TimerStatus == "running" || TimerStatus == "break") { e.Cancel = true; Hide(); TrayIcon.ShowBalloonTip(1500, "OdakYKS", "Kronometre arka planda çalışmaya devam ediyor.", ToolTipIcon.Info); }
+                // While the timer runs or is on break, a user's close only hides the window to the tray
+                // and the timer keeps ticking. A real close, or any close that Windows or the program
+                // starts (such as a shutdown), clears the keep-display-on request, removes the tray
+                // icon and saves the store.
+                if (e.CloseReason == CloseReason.UserClosing && (TimerStatus == "running" || TimerStatus == "break")) { e.Cancel = true; Hide(); TrayIcon.ShowBalloonTip(1500, "OdakYKS", "Kronometre arka planda çalışmaya devam ediyor.", ToolTipIcon.Info); }
                 else { SetThreadExecutionState(ES_CONTINUOUS); TrayIcon.Visible = false; SaveStore(); }
             };
         }
@@ -589,7 +590,7 @@ namespace OdakYKSDesktop
             // are added or removed one by one, so other subjects' entries in CompletedTopics stay
             // untouched.
             for (int i=0;i<ChkTopics.Items.Count;i++) { string k = $"{ex}:{sub}:{i}"; if (ChkTopics.GetItemChecked(i)) CompletedTopics.Add(k); else CompletedTopics.Remove(k); }
-            SaveStore(); RefreshTopicsUi(); if (!string.IsNullOrEmpty(AuthToken)) ThreadPool.QueueUserWorkItem(_ => { var d = new Dictionary<string, bool>(); foreach(var x in CompletedTopics) { d[x]=true; } try { ApiRequest("PUT", "/api/topics", new Dictionary<string, object> { { "completed", d } }); } catch {} });
+            SaveStore(); RefreshTopicsUi(); if (!string.IsNullOrEmpty(AuthToken)) { var d = new Dictionary<string, bool>(); foreach(var x in CompletedTopics) { d[x]=true; } ThreadPool.QueueUserWorkItem(_ => { try { ApiRequest("PUT", "/api/topics", new Dictionary<string, object> { { "completed", d } }); } catch {} }); }
         }
 
         private void RefreshPlannerGrid()
@@ -616,7 +617,7 @@ namespace OdakYKSDesktop
 
         private void RebuildExamInputs()
         {
-            PnlExamInputs.Controls.Clear(); ExamRowCtrls.Clear();
+            foreach (var c in PnlExamInputs.Controls.Cast<Control>().ToList()) c.Dispose(); PnlExamInputs.Controls.Clear(); ExamRowCtrls.Clear();
             // When no track is selected, SAY is used.
             string ex = CmbExamType.SelectedItem.ToString(); string tr = CmbExamTrack.SelectedItem != null ? CmbExamTrack.SelectedItem.ToString() : "SAY";
             var subs = new List<Tuple<string, int>>();
@@ -735,18 +736,22 @@ namespace OdakYKSDesktop
         private void SyncAllGuestDataToServer()
         {
             if (string.IsNullOrEmpty(AuthToken)) return;
+            // The lists are copied on the UI thread, the only one that changes them, so no upload
+            // below enumerates a list while it changes.
+            List<Dictionary<string, object>> sessions = null, exams = null, planner = null; List<string> topics = null;
+            this.Invoke(new Action(() => { sessions = LocalSessions.Take(100).ToList(); exams = LocalExams.Take(50).ToList(); planner = LocalPlanner.Select(x => new Dictionary<string, object>(x)).ToList(); topics = CompletedTopics.ToList(); }));
             // At most the 100 newest sessions and 50 newest exams are uploaded, because new
             // entries are inserted at index 0. Each item fails independently, so one bad request
             // does not stop the rest.
-            foreach (var s in LocalSessions.Take(100)) { try { ApiRequest("POST", "/api/sessions", new Dictionary<string, object>(s){ {"clientId",Str(s,"id")} }); } catch {} }
-            foreach (var e in LocalExams.Take(50)) { try { ApiRequest("POST", "/api/exams", (Dictionary<string, object>)e); } catch {} }
-            if (CompletedTopics.Count>0) { var d = new Dictionary<string,bool>(); foreach(var x in CompletedTopics){d[x]=true;} try { ApiRequest("PUT", "/api/topics", new Dictionary<string,object>{{"completed",d}}); } catch {} }
+            foreach (var s in sessions) { try { ApiRequest("POST", "/api/sessions", new Dictionary<string, object>(s){ {"clientId",Str(s,"id")} }); } catch {} }
+            foreach (var e in exams) { try { ApiRequest("POST", "/api/exams", (Dictionary<string, object>)e); } catch {} }
+            if (topics.Count>0) { var d = new Dictionary<string,bool>(); foreach(var x in topics){d[x]=true;} try { ApiRequest("PUT", "/api/topics", new Dictionary<string,object>{{"completed",d}}); } catch {} }
             // The planner is always sent whole, with PUT replacing the server list. The same
             // approach is used after every local add, delete or toggle.
-            if (LocalPlanner.Count>0) { try { ApiRequest("PUT", "/api/planner", new Dictionary<string,object>{{"items",LocalPlanner}}); } catch {} }
+            if (planner.Count>0) { try { ApiRequest("PUT", "/api/planner", new Dictionary<string,object>{{"items",planner}}); } catch {} }
         }
 
-        private void SyncPlannerToServerAsync() { if(string.IsNullOrEmpty(AuthToken)) return; ThreadPool.QueueUserWorkItem(_ => { try { ApiRequest("PUT", "/api/planner", new Dictionary<string,object>{{"items",LocalPlanner}}); } catch {} }); }
+        private void SyncPlannerToServerAsync() { if(string.IsNullOrEmpty(AuthToken)) return; var items = LocalPlanner.Select(x => new Dictionary<string,object>(x)).ToList(); ThreadPool.QueueUserWorkItem(_ => { try { ApiRequest("PUT", "/api/planner", new Dictionary<string,object>{{"items",items}}); } catch {} }); }
 
         private void FetchAnnouncementsAsync()
         {
@@ -841,7 +846,8 @@ namespace OdakYKSDesktop
                 // Topics are read from a JSON array of the "exam:subject:index" strings and added
                 // to the existing set.
                 var t = dict.ContainsKey("topics") ? dict["topics"] as System.Collections.IEnumerable : null; if (t != null) foreach (var x in t) CompletedTopics.Add(Convert.ToString(x));
-            } catch {}
+                // A store that cannot be read is kept as .bak, so the next save does not destroy it.
+            } catch { try { File.Copy(StorePath, StorePath + ".bak", true); } catch {} }
         }
 
         private void SaveStore()

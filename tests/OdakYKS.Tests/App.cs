@@ -50,8 +50,8 @@ namespace OdakYKS.Tests
             Form = new MainForm(); Thread.Sleep(Online ? 1500 : 0); Form.Show(); Pump(300);
         }
 
-        /// <summary>A real close of the window (timer idle), then the next start on the same data folder.</summary>
-        public void Restart() { Call("ResetTimer"); Form.Close(); Form.Dispose(); Start(); }
+        /// <summary>A real close of the window (timer idle), then the next start on the same data folder, after the given change to it.</summary>
+        public void Restart(Action between = null) { Call("ResetTimer"); Form.Close(); Form.Dispose(); between?.Invoke(); Start(); }
 
         void AnswerDialogs()
         {
