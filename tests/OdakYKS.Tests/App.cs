@@ -80,7 +80,8 @@ namespace OdakYKS.Tests
             Get<TextBox>("TxtPlanNote").Text = note; Button("ViewPlanner", "+ Ekle").PerformClick(); Pump(20);
         }
 
-        public Dictionary<string, object> Store() => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(DataHome, "OdakYKS", "desktop_store_v2.json")));
+        public string StoreFile => Path.Combine(DataHome, "OdakYKS", "desktop_store_v2.json");
+        public Dictionary<string, object> Store() => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(StoreFile));
         public List<Dictionary<string, object>> Sessions => Get<List<Dictionary<string, object>>>("LocalSessions");
 
         public static void Pump(int ms) { var sw = Stopwatch.StartNew(); do { Application.DoEvents(); Thread.Sleep(10); } while (sw.ElapsedMilliseconds < ms); }

@@ -84,10 +84,10 @@ namespace OdakYKS.Tests
             Assert.Equal(75L, Convert.ToInt64(a.Sessions.Single()["durationSec"]));
             Assert.Equal("Cuma", a.Get<DataGridView>("DgvPlan").Rows[0].Cells[0].Value);
             // A store cut short by a crash during a save loads as empty, and is kept beside the next save.
-            string store = Path.Combine(a.DataHome, "OdakYKS", "desktop_store_v2.json"), part = null;
-            a.Restart(() => { part = File.ReadAllText(store); part = part.Substring(0, part.IndexOf("sessions") + 20); File.WriteAllText(store, part); });
+            string part = null;
+            a.Restart(() => { part = File.ReadAllText(a.StoreFile); part = part.Substring(0, part.IndexOf("sessions") + 20); File.WriteAllText(a.StoreFile, part); });
             Assert.Empty(a.Sessions); a.Restart();
-            Assert.Equal(part, File.ReadAllText(store + ".bak"));
+            Assert.Equal(part, File.ReadAllText(a.StoreFile + ".bak"));
         });
 
         [Fact]

@@ -26,7 +26,7 @@ namespace OdakYKS.Tests
             Assert.False(a.Form.Visible); Assert.False(a.Form.IsDisposed); Assert.Equal("running", a.Get<string>("TimerStatus"));
             App.Until(() => a.Get<Label>("LblClock").Text != "00:00:30");
             a.Form.Show(); a.Click("BtnFinish"); a.Click("BtnFullscreen");
-            System.IO.File.Delete(System.IO.Path.Combine(a.DataHome, "OdakYKS", "desktop_store_v2.json"));
+            System.IO.File.Delete(a.StoreFile);
             a.Restart();
             Assert.Equal(0x80000000u, PowerRequest());
             Assert.True(System.Convert.ToInt64(Assert.Single(a.Sessions)["durationSec"]) >= 31);
