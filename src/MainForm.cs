@@ -288,7 +288,7 @@ namespace OdakYKSDesktop
                 // CmbHistMode's items. Index 0 shows all.
                 if (fMode == 1 && m != "stopwatch") continue; if (fMode == 2 && m != "pomodoro") continue; if (fMode == 3 && m != "exam") continue;
                 string mLbl = m == "pomodoro" ? "Ders/Teneffüs" : m == "exam" ? "Deneme" : "Serbest";
-                LstHistory.Items.Add($"{Str(s, "dayKey")}  |  {mLbl,-14}  |  {Str(s, "subject"),-22}  |  {FormatShort((long)Long(s, "durationSec"))}");
+                LstHistory.Items.Add($"{Str(s, "dayKey")}  |  {mLbl,-14}  |  {Str(s, "subject"),-22}  |  {FormatShort(Long(s, "durationSec"))}");
             }
             if (LstHistory.Items.Count == 0) LstHistory.Items.Add("Henüz çalışma kaydı yok.");
         }
@@ -489,7 +489,7 @@ namespace OdakYKSDesktop
         /// 10 s. Calling this while already on break records nothing. The counter is then zeroed,
         /// so the break timer starts fresh from StartUtc.
         /// </summary>
-        private void StartBreak() { long sec = (long)(CurrentElapsedMs() / 1000); if (!IsBreakPhase && sec >= 10) RecordSessionLocalAndServer(sec);
+        private void StartBreak() { long sec = CurrentElapsedMs() / 1000; if (!IsBreakPhase && sec >= 10) RecordSessionLocalAndServer(sec);
             IsBreakPhase = true; AccumulatedMs = 0; StartUtc = DateTime.UtcNow; TimerStatus = "break"; BtnBreak.Visible = false; BtnEndBreak.Visible = true; BtnStartPause.Text = "Duraklat"; TickUi(); }
 
         private void EndBreak() { ResetTimer(); }
@@ -497,7 +497,7 @@ namespace OdakYKSDesktop
         /// Break time is never saved as a session. Whatever happens with recording, the timer
         /// always returns to idle.
         /// </summary>
-        private void FinishSession() { long sec = (long)(CurrentElapsedMs() / 1000); if (!IsBreakPhase && sec >= 10) RecordSessionLocalAndServer(sec); ResetTimer(); }
+        private void FinishSession() { long sec = CurrentElapsedMs() / 1000; if (!IsBreakPhase && sec >= 10) RecordSessionLocalAndServer(sec); ResetTimer(); }
 
         /// <summary>
         /// StartUtc is left as it is. This is harmless because CurrentElapsedMs ignores it unless
@@ -545,11 +545,11 @@ namespace OdakYKSDesktop
         private void RefreshGoalSummary()
         {
             string today = DateTime.Now.ToString("yyyy-MM-dd");
-            long sumSec = LocalSessions.Where(x => Str(x, "dayKey") == today).Sum(x => (long)Long(x, "durationSec"));
+            long sumSec = LocalSessions.Where(x => Str(x, "dayKey") == today).Sum(x => Long(x, "durationSec"));
             // Progress is computed in whole percent and capped at 100. Example: 5400 s studied
             // against a 240-minute goal gives 5400*100/14400 = 37. Math.Max(1, …) guards against
             // division by zero.
-            int pct = (int)Math.Min(100, ((long)sumSec * 100) / Math.Max(1, (long)DailyGoalMin * 60));
+            int pct = (int)Math.Min(100, (sumSec * 100) / Math.Max(1, (long)DailyGoalMin * 60));
             // Whole hours print as "4 sa". Otherwise hours and minutes are shown, so 90 becomes
             // "1s 30dk".
             string gStr = (DailyGoalMin % 60 == 0) ? (DailyGoalMin / 60) + " sa" : (DailyGoalMin / 60) + "s " + (DailyGoalMin % 60) + "dk";
@@ -686,15 +686,15 @@ namespace OdakYKSDesktop
                 string today = DateTime.Now.ToString("yyyy-MM-dd"); var todayList = LocalSessions.Where(x => Str(x, "dayKey") == today).ToList();
                 // Days left never goes below zero. The longest session is 0 when there are no
                 // sessions today.
-                long totalSec = todayList.Sum(x => (long)Long(x, "durationSec")); long longestSec = todayList.Count > 0 ? todayList.Max(x => (long)Long(x, "durationSec")) : 0; int daysLeft = Math.Max(0, (int)(new DateTime(2027, 6, 19) - DateTime.Today).TotalDays);
+                long totalSec = todayList.Sum(x => Long(x, "durationSec")); long longestSec = todayList.Count > 0 ? todayList.Max(x => Long(x, "durationSec")) : 0; int daysLeft = Math.Max(0, (int)(new DateTime(2027, 6, 19) - DateTime.Today).TotalDays);
                 using (Bitmap bmp = new Bitmap(1080, 1350)) using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; g.Clear(CurTheme.Bg);
                     using (var bCard = new SolidBrush(CurTheme.Card)) using (var bText = new SolidBrush(CurTheme.Text)) using (var bAcc = new SolidBrush(CurTheme.Accent)) using (var bMute = new SolidBrush(CurTheme.Muted))
                     {
                         g.DrawString("OdakYKS", new Font("Segoe UI", 42f, FontStyle.Bold), bText, 72, 70); g.DrawString($"YKS 2027 · {daysLeft} GÜN KALDI", new Font("Segoe UI", 22f, FontStyle.Bold), bAcc, 72, 145);
-                        g.FillRectangle(bCard, 72, 230, 936, 300); g.DrawString("BUGÜNKÜ TOPLAM ÇALIŞMA", new Font("Segoe UI", 20f, FontStyle.Bold), bMute, 110, 270); g.DrawString(FormatShort((long)totalSec), new Font("Consolas", 74f, FontStyle.Bold), bAcc, 110, 330);
-                        g.FillRectangle(bCard, 72, 570, 448, 200); g.DrawString("EN UZUN OTURUM", new Font("Segoe UI", 18f, FontStyle.Bold), bMute, 105, 605); g.DrawString(FormatShort((long)longestSec), new Font("Consolas", 42f, FontStyle.Bold), bText, 105, 660);
+                        g.FillRectangle(bCard, 72, 230, 936, 300); g.DrawString("BUGÜNKÜ TOPLAM ÇALIŞMA", new Font("Segoe UI", 20f, FontStyle.Bold), bMute, 110, 270); g.DrawString(FormatShort(totalSec), new Font("Consolas", 74f, FontStyle.Bold), bAcc, 110, 330);
+                        g.FillRectangle(bCard, 72, 570, 448, 200); g.DrawString("EN UZUN OTURUM", new Font("Segoe UI", 18f, FontStyle.Bold), bMute, 105, 605); g.DrawString(FormatShort(longestSec), new Font("Consolas", 42f, FontStyle.Bold), bText, 105, 660);
                         g.FillRectangle(bCard, 560, 570, 448, 200); g.DrawString("OTURUM SAYISI", new Font("Segoe UI", 18f, FontStyle.Bold), bMute, 595, 605); g.DrawString(todayList.Count.ToString(), new Font("Consolas", 42f, FontStyle.Bold), bText, 595, 660);
                         g.FillRectangle(bCard, 72, 810, 936, 200); g.DrawString($"TYT MÜFREDAT: %{CalcExamPct("TYT")}    |    AYT MÜFREDAT: %{CalcExamPct("AYT")}", new Font("Segoe UI", 26f, FontStyle.Bold), bText, 110, 885);
                         g.DrawString("yks.focusapp.example", new Font("Segoe UI", 20f, FontStyle.Bold), bMute, 72, 1240);
@@ -744,7 +744,7 @@ namespace OdakYKSDesktop
             // entries are inserted at index 0. Each item fails independently, so one bad request
             // does not stop the rest.
             foreach (var s in sessions) { try { ApiRequest("POST", "/api/sessions", new Dictionary<string, object>(s){ {"clientId",Str(s,"id")} }); } catch {} }
-            foreach (var e in exams) { try { ApiRequest("POST", "/api/exams", (Dictionary<string, object>)e); } catch {} }
+            foreach (var e in exams) { try { ApiRequest("POST", "/api/exams", e); } catch {} }
             if (topics.Count>0) { var d = new Dictionary<string,bool>(); foreach(var x in topics){d[x]=true;} try { ApiRequest("PUT", "/api/topics", new Dictionary<string,object>{{"completed",d}}); } catch {} }
             // The planner is always sent whole, with PUT replacing the server list. The same
             // approach is used after every local add, delete or toggle.
@@ -774,7 +774,7 @@ namespace OdakYKSDesktop
             ThreadPool.QueueUserWorkItem(_ => {
                 // The list is rebuilt inside BeginInvoke because ListBox may only be touched on
                 // the UI thread. A failed request leaves the previous contents in place.
-                try { var d = ApiRequest("GET", "/api/leaderboard?period="+p+"&track="+t, null); var l = d["leaderboard"] as System.Collections.IEnumerable; this.BeginInvoke(new Action(() => { LstLeaderboard.Items.Clear(); if(l!=null) foreach(var r in l) { var row=r as Dictionary<string,object>; if(row==null) continue; LstLeaderboard.Items.Add($"#{Int(row,"rank"),-3} {Str(row,"displayName"),-22} ({Str(row,"track")})   {FormatShort((long)Long(row,"totalSec"))}"); } if(LstLeaderboard.Items.Count==0)LstLeaderboard.Items.Add("Henüz kayıt yok."); })); } catch {}
+                try { var d = ApiRequest("GET", "/api/leaderboard?period="+p+"&track="+t, null); var l = d["leaderboard"] as System.Collections.IEnumerable; this.BeginInvoke(new Action(() => { LstLeaderboard.Items.Clear(); if(l!=null) foreach(var r in l) { var row=r as Dictionary<string,object>; if(row==null) continue; LstLeaderboard.Items.Add($"#{Int(row,"rank"),-3} {Str(row,"displayName"),-22} ({Str(row,"track")})   {FormatShort(Long(row,"totalSec"))}"); } if(LstLeaderboard.Items.Count==0)LstLeaderboard.Items.Add("Henüz kayıt yok."); })); } catch {}
             });
         }
 
