@@ -437,7 +437,7 @@ namespace OdakYKSDesktop
         {
             // These arrays are parallel to the preset labels added in OnModeChanged and must stay
             // in the same order. An out-of-range index leaves the previous durations unchanged.
-            if (TimerMode == "pomodoro") { int v = CmbPreset.SelectedIndex; int[] w = { 50, 40, 25, 90 }, h = { 10, 10, 5, 15 }; if (v >= 0 && v < w.Length) { WorkMin = w[v]; BreakMin = h[v]; } }
+            if (TimerMode == "pomodoro") { int v = CmbPreset.SelectedIndex; int[] w = { 50, 40, 25, 90 }, b = { 10, 10, 5, 15 }; if (v >= 0 && v < w.Length) { WorkMin = w[v]; BreakMin = b[v]; } }
             else if (TimerMode == "exam") { int v = CmbPreset.SelectedIndex; int[] d = { 165, 180, 120, 40 }; if (v >= 0 && v < d.Length) ExamMin = d[v]; }
             TickUi();
         }
@@ -566,7 +566,7 @@ namespace OdakYKSDesktop
             // Example percentage: 4 of 10 topics done gives 4*100/10 = 40, using integer division.
             foreach (var kv in Curriculum[ex]) { int c=0; for (int i=0;i<kv.Value.Length;i++) if (CompletedTopics.Contains($"{ex}:{kv.Key}:{i}")) c++; int p = kv.Value.Length>0?(c*100/kv.Value.Length):0; LstTopicSubjects.Items.Add($"{kv.Key} (%{p} · {c}/{kv.Value.Length})"); }
             if (LstTopicSubjects.Items.Count > 0) LstTopicSubjects.SelectedIndex = Math.Max(0, Math.Min(idx, LstTopicSubjects.Items.Count-1));
-            int totalPct = CalcExamPct("TYT"), ayPct = CalcExamPct("AYT"); LblTopicSummary.Text = $"TYT: %{totalPct}   |   AYT: %{ayPct}";
+            int tytPct = CalcExamPct("TYT"), aytPct = CalcExamPct("AYT"); LblTopicSummary.Text = $"TYT: %{tytPct}   |   AYT: %{aytPct}";
         }
 
         private int CalcExamPct(string ex) { int tot=0, done=0; foreach (var k in Curriculum[ex]) { tot += k.Value.Length; for(int i=0;i<k.Value.Length;i++) if(CompletedTopics.Contains($"{ex}:{k.Key}:{i}")) done++; } return tot > 0 ? (done*100/tot) : 0; }
@@ -656,9 +656,9 @@ namespace OdakYKSDesktop
             foreach (var r in ExamRowCtrls) { int c = (int)r.Item3.Value, w = (int)r.Item4.Value; tc += c; tw += w; details.Add(new Dictionary<string, object> { {"name",r.Item1},{"correct",c},{"wrong",w},{"net",Math.Round(c-w/4.0,2)} }); }
             // durationMin is 165 for TYT and 180 for every other type, regardless of the exam
             // timer preset. The title falls back to "<type> Denemesi" when left blank.
-            var ex_data = new Dictionary<string, object> { {"id","ex_"+DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}, {"type",ex}, {"track",tr}, {"title",string.IsNullOrWhiteSpace(TxtExamTitle.Text)?ex+" Denemesi":TxtExamTitle.Text.Trim()}, {"correct",tc}, {"wrong",tw}, {"net",Math.Round(tc-tw/4.0,2)}, {"durationMin",ex=="TYT"?165:180}, {"date",DateTime.Now.ToString("yyyy-MM-dd")}, {"details",details} };
-            LocalExams.Insert(0, ex_data); SaveStore(); RefreshExamListUi(); TxtExamTitle.Text = ""; RebuildExamInputs();
-            if (!string.IsNullOrEmpty(AuthToken)) ThreadPool.QueueUserWorkItem(_ => { try { ApiRequest("POST", "/api/exams", ex_data); } catch { } });
+            var exam = new Dictionary<string, object> { {"id","ex_"+DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}, {"type",ex}, {"track",tr}, {"title",string.IsNullOrWhiteSpace(TxtExamTitle.Text)?ex+" Denemesi":TxtExamTitle.Text.Trim()}, {"correct",tc}, {"wrong",tw}, {"net",Math.Round(tc-tw/4.0,2)}, {"durationMin",ex=="TYT"?165:180}, {"date",DateTime.Now.ToString("yyyy-MM-dd")}, {"details",details} };
+            LocalExams.Insert(0, exam); SaveStore(); RefreshExamListUi(); TxtExamTitle.Text = ""; RebuildExamInputs();
+            if (!string.IsNullOrEmpty(AuthToken)) ThreadPool.QueueUserWorkItem(_ => { try { ApiRequest("POST", "/api/exams", exam); } catch { } });
             MessageBox.Show("Deneme kaydedildi.", "OdakYKS");
         }
 
@@ -785,9 +785,9 @@ namespace OdakYKSDesktop
             using (var dlg = new Form { Text = "Tema Seç (10 Tema)", Size = new Size(340, 460), StartPosition = FormStartPosition.CenterParent, BackColor = CurTheme.Card, ForeColor = CurTheme.Text, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
             {
                 var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(12) };
-                foreach (var th in Themes) { var th2=th; var p = new Panel { Width = 285, Height = 38, Margin = new Padding(2, 3, 2, 3), Cursor = Cursors.Hand, BackColor = th2.Bg };
-                    p.Paint += (s, pe) => { using (var bg=new SolidBrush(th2.Bg)) using (var acc=new SolidBrush(th2.Accent)) { pe.Graphics.FillPolygon(bg, new[] {new Point(6,5),new Point(34,5),new Point(6,33)}); pe.Graphics.FillPolygon(acc, new[] {new Point(34,5),new Point(34,33),new Point(6,33)}); } using (var bt=new SolidBrush(th2.Text)) pe.Graphics.DrawString(th2.Name, new Font("Segoe UI", 10f, FontStyle.Bold), bt, 46, 9); };
-                    p.Click += (s, e) => { CurTheme = th2; ApplyTheme(th2); SaveStore(); dlg.Close(); };
+                foreach (var th in Themes) { var p = new Panel { Width = 285, Height = 38, Margin = new Padding(2, 3, 2, 3), Cursor = Cursors.Hand, BackColor = th.Bg };
+                    p.Paint += (s, pe) => { using (var bg=new SolidBrush(th.Bg)) using (var acc=new SolidBrush(th.Accent)) { pe.Graphics.FillPolygon(bg, new[] {new Point(6,5),new Point(34,5),new Point(6,33)}); pe.Graphics.FillPolygon(acc, new[] {new Point(34,5),new Point(34,33),new Point(6,33)}); } using (var bt=new SolidBrush(th.Text)) pe.Graphics.DrawString(th.Name, new Font("Segoe UI", 10f, FontStyle.Bold), bt, 46, 9); };
+                    p.Click += (s, e) => { CurTheme = th; ApplyTheme(th); SaveStore(); dlg.Close(); };
                     flow.Controls.Add(p);
                 }
                 dlg.Controls.Add(flow); dlg.ShowDialog(this);
