@@ -1,4 +1,2 @@
 using System.Drawing;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-namespace OdakYKSDesktop { public class ThemeDef { public string Id; public string Name; public System.Drawing.Color Bg; public System.Drawing.Color Card; public System.Drawing.Color Accent; public System.Drawing.Color Accent2; public System.Drawing.Color Text; public System.Drawing.Color Muted; public System.Drawing.Color Border; public System.Drawing.Color OnAccent; } }
+namespace OdakYKSDesktop { public class ThemeDef { public string Id; public string Name; public Color Bg; public Color Card; public Color Accent; public Color Accent2; public Color Text; public Color Muted; public Color Border; public Color OnAccent; } }
